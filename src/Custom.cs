@@ -121,7 +121,7 @@ namespace TCMS_Client
                 sw.BaseStream.Seek(0, SeekOrigin.End);
                 // The writer uses UTF-16 (Encoding.Unicode), so the file starts with a byte order
                 // mark.
-                sw.WriteLine(keyWord, desPassword);
+                sw.WriteLine(EncodeDES(keyWord, desPassword));
                 sw.Flush();
                 //ファイルを閉じる
                 sw.Close();

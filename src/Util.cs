@@ -17,10 +17,8 @@ namespace TCMS_Client
         public bool CheckInputData(ref string inputData)
         {
             // 半角英数字4～20桁
-            string pattern = @"^[a-zA-Z0-9]{4,20}$";
+            string pattern = @"^[a-zA-Z0-9]{4,20}\z";
 
-            // In .NET, $ also matches before a final newline, so a value with one trailing "\n"
-            // still passes.
             if (Regex.IsMatch(inputData, pattern))
             {
                 return true;
