@@ -171,15 +171,11 @@ namespace TCMS_Client
         /// </summary>
         private static byte[] ResizeBytesArray(byte[] bytes, int newSize)
         {
-            byte[] newBytes = null;
-            // This allocates exactly newSize bytes, all starting at zero.
-            newBytes = new byte[newSize - 1 + 1];
-            int count = 0;
+            byte[] newBytes = new byte[newSize];
 
             if (bytes.Length <= newSize)
             {
-                int loopMax = bytes.Length - 1;
-                for (int i = count; i <= loopMax; i++)
+                for (int i = 0; i < bytes.Length; i++)
                 {
                     newBytes[i] = bytes[i];
                 }
@@ -187,17 +183,14 @@ namespace TCMS_Client
             else
             {
                 int newCount = 0;
-                bool roopOver;
-                int loopMax = bytes.Length - 1;
-                for (int i = count; i <= loopMax; i++)
+                for (int i = 0; i < bytes.Length; i++)
                 {
                     // XOR against the zero-initialised slot makes the first pass a plain copy, and
                     // later passes mix into it.
                     newBytes[newCount] ^= bytes[i];
 
                     newCount++;
-                    roopOver = newCount >= newBytes.Length;
-                    if (roopOver)
+                    if (newCount >= newBytes.Length)
                     {
                         newCount = 0;
                     }
