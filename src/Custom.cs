@@ -75,8 +75,7 @@ namespace TCMS_Client
                         // Only files at the top level of the install directory are scanned.
                         // Subdirectories are left as they are.
                         string[] files = System.IO.Directory.GetFiles(installDir);
-                        int loopMax = files.Length - 1;
-                        for (int i = 0; i <= loopMax; i++)
+                        for (int i = 0; i < files.Length; i++)
                         {
                             // Each name is matched as a substring anywhere in the full path, not
                             // as an exact file name.
