@@ -139,20 +139,20 @@ namespace TCMS_Client
         {
             System.Security.Cryptography.TripleDESCryptoServiceProvider tripleDes = new System.Security.Cryptography.TripleDESCryptoServiceProvider();
             //パスワードから共有キーと初期化ベクタを作成
-            byte[] desPassWords = System.Text.Encoding.UTF8.GetBytes(desPassWord);
+            byte[] desPassWordBytes = System.Text.Encoding.UTF8.GetBytes(desPassWord);
             //共有キーと初期化ベクタを設定
-            tripleDes.Key = ResizeBytesArray(desPassWords, tripleDes.Key.Length);
-            tripleDes.IV = ResizeBytesArray(desPassWords, tripleDes.IV.Length);
+            tripleDes.Key = ResizeBytesArray(desPassWordBytes, tripleDes.Key.Length);
+            tripleDes.IV = ResizeBytesArray(desPassWordBytes, tripleDes.IV.Length);
             //文字列をバイト型配列に変換する
             byte[] key = tripleDes.Key;
             byte[] iv = tripleDes.IV;
-            byte[] keyWords = System.Text.Encoding.Unicode.GetBytes(keyWord);
+            byte[] keyWordBytes = System.Text.Encoding.Unicode.GetBytes(keyWord);
             //メモリストリームを作成
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             //暗号化オブジェクトを作成
             System.Security.Cryptography.CryptoStream cs = new System.Security.Cryptography.CryptoStream(ms, tripleDes.CreateEncryptor(key, iv), System.Security.Cryptography.CryptoStreamMode.Write);
             //書き込む
-            cs.Write(keyWords, 0, keyWords.Length);
+            cs.Write(keyWordBytes, 0, keyWordBytes.Length);
             //閉じる
             cs.Close();
             //暗号化されたデータを取得
