@@ -44,7 +44,7 @@ namespace TCMS_Client
             string desPassword = "DES_PASSWORD_PLACEHOLDER";
             string installDir = Context.Parameters["installDir"];
             this.MakeTcmsData(installDir, ref keyWord, ref desPassword);
-            this.makeIni(ref installDir);
+            this.MakeIni(ref installDir);
         }
 
         //インストーラは自動的にアンインストールメソッドをオーバーライドします。
@@ -202,7 +202,7 @@ namespace TCMS_Client
         /// Writes a default conf.ini with an empty server entry in client mode, replacing any
         /// existing file.
         /// </summary>
-        private void makeIni(ref string dir)
+        private void MakeIni(ref string dir)
         {
             string fileName = "conf.ini";
             string pathToCreate = Path.Combine(dir, fileName);
