@@ -43,8 +43,8 @@ namespace TCMS_Client
             }
             string desPassword = "DES_PASSWORD_PLACEHOLDER";
             string installDir = Context.Parameters["installDir"];
-            this.MakeTcmsData(installDir, ref keyWord, ref desPassword);
-            this.MakeIni(ref installDir);
+            this.MakeTcmsData(installDir, keyWord, desPassword);
+            this.MakeIni(installDir);
         }
 
         //インストーラは自動的にアンインストールメソッドをオーバーライドします。
@@ -100,7 +100,7 @@ namespace TCMS_Client
         /// <summary>
         /// Writes the keyword to a hidden tcmsdata file in installDir, replacing any earlier copy.
         /// </summary>
-        private void MakeTcmsData(string installDir, ref string keyWord, ref string desPassword)
+        private void MakeTcmsData(string installDir, string keyWord, string desPassword)
         {
             string fileName = "tcmsdata";
             string pathToCreate = Path.Combine(installDir, fileName);
@@ -202,7 +202,7 @@ namespace TCMS_Client
         /// Writes a default conf.ini with an empty server entry in client mode, replacing any
         /// existing file.
         /// </summary>
-        private void MakeIni(ref string dir)
+        private void MakeIni(string dir)
         {
             string fileName = "conf.ini";
             string pathToCreate = Path.Combine(dir, fileName);
