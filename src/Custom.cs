@@ -15,8 +15,6 @@ namespace TCMS_Client
     {
         public Custom() : base()
         {
-            lock (__ENCList)
-                __ENCList.Add(new WeakReference(this));
             this.InitializeComponent();
         }
 
@@ -259,10 +257,6 @@ namespace TCMS_Client
         {
             this.components = new System.ComponentModel.Container();
         }
-        #endregion
-
-        #region VB.NETから機械的に翻訳されたコード
-        private static System.Collections.ArrayList __ENCList = new System.Collections.ArrayList();
         #endregion
     }
 }
