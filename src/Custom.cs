@@ -24,7 +24,7 @@ namespace TCMS_Client
             // Validation comes first so that an invalid keyword stops the install before any file
             // is written to the install directory.
             string keyWord = Context.Parameters["keyWord"];
-            TCMS_Client.Util util = new TCMS_Client.Util();
+            Util util = new Util();
             if (!util.CheckInputData(ref keyWord))
             {
                 string errMsg = "キーワードが不正です。\r\nキーワードは半角英数字4文字以上、20文字以内です。";
